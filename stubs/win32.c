@@ -73,18 +73,16 @@ int FormatMessage(int flags, void **source, int message_id, int language_id,
 
     (void)source;
     (void)language_id;
+    (void)size;
     (void)arguments;
 
     if (message_id != ERROR_LOGON_FAILURE)
         return 0;
     message = "The user name or password is incorrect.";
 
-    if (flags & FORMAT_MESSAGE_ALLOCATE_BUFFER) {
-        *buffer = strdup(message);
-    } else {
-        if (size <= (int)strlen(message))
-            return 0;
-        strcpy((char *)buffer, message);
-    }
+    /* The only caller asks for an allocated buffer; Mono frees it after converting it. */
+    if (!(flags & FORMAT_MESSAGE_ALLOCATE_BUFFER))
+        return 0;
+    *buffer = strdup(message);
     return (int)strlen(message);
 }
