@@ -7,7 +7,7 @@ namespace SellaVia.FrameworkGen.Utilities.Security.Impersonation
 {
     /// <summary>
     /// Runs code as the Windows account named in application settings or passed in.
-    /// UndoImpersonateUser reverts the identity and closes the token handles.
+    /// UndoImpersonateUser reverts the identity, disposes it and closes the token handles.
     /// </summary>
     public class Impersonator
     {
@@ -230,8 +230,14 @@ namespace SellaVia.FrameworkGen.Utilities.Security.Impersonation
 
                     // An unchanged name counts as failure, so impersonating the account the
                     // process already runs as returns false and leaves IsImpersonating false.
+                    // UndoImpersonateUser then does nothing, so the context is undone and the
+                    // identity and handles closed here.
                     if (starting == ending)
                     {
+                        ImpersonatedUser.Undo();
+                        NewId.Dispose();
+                        ImpersonateWindowsIdentity.CloseHandle(TokenHandle);
+                        ImpersonateWindowsIdentity.CloseHandle(DupeTokenHandle);
                         success = false;
                     }
                 }
@@ -263,7 +269,8 @@ namespace SellaVia.FrameworkGen.Utilities.Security.Impersonation
 
                     usr = WindowsIdentity.GetCurrent().Name;
                     // Restores the identity held before Impersonate. An unchanged name afterwards
-                    // gives false, but the handles are still closed and the flag cleared.
+                    // gives false, but the context and identity are still disposed, the handles
+                    // closed and the flag cleared.
                     ImpersonatedUser.Undo();
                     string actual = WindowsIdentity.GetCurrent().Name;
 
@@ -281,6 +288,8 @@ namespace SellaVia.FrameworkGen.Utilities.Security.Impersonation
                     {
                         ImpersonateWindowsIdentity.CloseHandle(DupeTokenHandle);
                     }
+                    ImpersonatedUser.Dispose();
+                    NewId.Dispose();
                     IsImpersonating = false;
                 }
                 catch (Exception exc)
