@@ -230,14 +230,15 @@ namespace SellaVia.FrameworkGen.Utilities.Security.Impersonation
 
                     // An unchanged name counts as failure, so impersonating the account the
                     // process already runs as returns false and leaves IsImpersonating false.
-                    // UndoImpersonateUser then does nothing, so the context is undone and the
-                    // identity and handles closed here.
+                    // UndoImpersonateUser then does nothing, so the context is undone, the handles
+                    // closed and the context and identity disposed here, as it would do.
                     if (starting == ending)
                     {
                         ImpersonatedUser.Undo();
-                        NewId.Dispose();
                         ImpersonateWindowsIdentity.CloseHandle(TokenHandle);
                         ImpersonateWindowsIdentity.CloseHandle(DupeTokenHandle);
+                        ImpersonatedUser.Dispose();
+                        NewId.Dispose();
                         success = false;
                     }
                 }
