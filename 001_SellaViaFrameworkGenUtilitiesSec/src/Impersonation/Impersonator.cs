@@ -209,8 +209,8 @@ namespace SellaVia.FrameworkGen.Utilities.Security.Impersonation
                         // GetErrorMessage throws, Error stays empty.
                         Error = String.Format("LogonUser failed with error code : {0}", ret) + String.Format("\nError: [{0}] {1}\n", ret, ImpersonateWindowsIdentity.GetErrorMessage(ret));
 
-                        const int logon32ProviderDefault = 5;
-                        throw new System.ComponentModel.Win32Exception(logon32ProviderDefault);
+                        const int errorAccessDenied = 5;
+                        throw new System.ComponentModel.Win32Exception(errorAccessDenied);
                     }
 
                     // The current name is captured before impersonating so the switch can be
