@@ -230,15 +230,12 @@ namespace SellaVia.FrameworkGen.Utilities.Security.Impersonation
 
                     // An unchanged name counts as failure, so impersonating the account the
                     // process already runs as returns false and leaves IsImpersonating false.
-                    // UndoImpersonateUser then does nothing, so the context is undone, the handles
-                    // closed and the context and identity disposed here, as it would do.
+                    // The context is active all the same, so it is released through
+                    // UndoImpersonateUser, which acts only while IsImpersonating is true.
                     if (starting == ending)
                     {
-                        ImpersonatedUser.Undo();
-                        ImpersonateWindowsIdentity.CloseHandle(TokenHandle);
-                        ImpersonateWindowsIdentity.CloseHandle(DupeTokenHandle);
-                        ImpersonatedUser.Dispose();
-                        NewId.Dispose();
+                        IsImpersonating = true;
+                        UndoImpersonateUser();
                         success = false;
                     }
                 }
